@@ -299,33 +299,33 @@ namespace DrasaRio
                         // branch.
                         if ((e.status & 0xF0) == 0x90 && e.data2 > 0)
                         {
-                            midiEvent = new NoteOnEvent(e.tick, e.status & 0x0F, e.data1, e.data2, 0);
+                            midiEvent = new NoteOnEvent(e.tick, (e.status & 0x0F) + 1, e.data1, e.data2, 0);
                         }
                         else if ((e.status & 0xF0) == 0x80 || ((e.status & 0xF0) == 0x90 && e.data2 == 0))
                         {
-                            midiEvent = new NoteEvent(e.tick, e.status & 0x0F, MidiCommandCode.NoteOff, e.data1, e.data2);
+                            midiEvent = new NoteEvent(e.tick, (e.status & 0x0F) + 1, MidiCommandCode.NoteOff, e.data1, e.data2);
                         }
                         else if ((e.status & 0xF0) == 0xB0)
                         {
                             // Control Change
-                            midiEvent = new ControlChangeEvent(e.tick, e.status & 0x0F, (NAudio.Midi.MidiController)(byte)e.data1, e.data2);
+                            midiEvent = new ControlChangeEvent(e.tick, (e.status & 0x0F) + 1, (NAudio.Midi.MidiController)(byte)e.data1, e.data2);
                         }
                         else if ((e.status & 0xF0) == 0xC0)
                         {
                             // Program Change
-                            midiEvent = new PatchChangeEvent(e.tick, e.status & 0x0F, e.data1);
+                            midiEvent = new PatchChangeEvent(e.tick, (e.status & 0x0F) + 1, e.data1);
                         }
                         else if ((e.status & 0xF0) == 0xE0)
                         {
                             // Pitch Wheel（14bit値を再構成）
                             int value = (e.data2 << 7) | e.data1;
-                            midiEvent = new PitchWheelChangeEvent(e.tick, e.status & 0x0F, value);
+                            midiEvent = new PitchWheelChangeEvent(e.tick, (e.status & 0x0F) + 1, value);
                         }
                         else
                         {
                             // その他のメッセージはメタイベントに変換
                             // ここでは単純なMetaEvent(SequenceTrackName, 0x03)で代用
-                            midiEvent = new MetaEvent(MetaEventType.SequenceTrackName, e.data1, e.tick);
+                            midiEvent = new MetaEvent(MetaEventType.SequenceTrackName, 0, e.tick);
                         }
                         midiEvents.AddEvent(midiEvent, 0);
                     }
