@@ -29,13 +29,20 @@ namespace DrasaRio
             orders = new List<string>();
         }
 
-        private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private async void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (Keyboard.IsKeyDown(Key.LeftCtrl) && e.Key == Key.Enter)
             {
-                // ▶ 再生
-                var messages = ParseDsl(MainTextBox.Text);
-                SendMidi(messages);
+                // ▶ 再生（UIスレッドを止めないよう別スレッドで送信）
+                try
+                {
+                    var messages = ParseDsl(MainTextBox.Text);
+                    await Task.Run(() => SendMidi(messages));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("MIDI送信中にエラー: " + ex.Message);
+                }
             }
             else if (Keyboard.IsKeyDown(Key.LeftCtrl) && e.Key == Key.L)
             {
