@@ -3,7 +3,7 @@ using System.Windows;
 namespace DrasaRio
 {
     /// <summary>
-    /// Application.xaml の相互作用ロジック
+    /// App.xaml の相互作用ロジック
     /// </summary>
     public partial class App : Application
     {
