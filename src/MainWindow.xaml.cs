@@ -19,17 +19,17 @@ namespace DrasaRio
                         // parser skips. The product names shown are the port names that score
                         // lines must use.
                         StringBuilder sb = new StringBuilder();
-            int deviceCount = NAudio.Midi.MidiOut.NumberOfDevices;
+            int deviceCount = MidiOut.NumberOfDevices;
             for (int i = 0; i < deviceCount; i++)
             {
-                var caps = NAudio.Midi.MidiOut.DeviceInfo(i);
+                var caps = MidiOut.DeviceInfo(i);
                 sb.AppendLine($"comment {i}: {caps.ProductName}");
             }
             MainTextBox.Text = sb.ToString();
             orders = new List<string>();
         }
 
-        private async void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private async void Window_KeyDown(object sender, KeyEventArgs e)
         {
             if (Keyboard.IsKeyDown(Key.LeftCtrl) && e.Key == Key.Enter)
             {
@@ -211,9 +211,9 @@ namespace DrasaRio
                     if (!midiOutByPort.TryGetValue(e.port, out var midiOut))
                     {
                         int index = -1;
-                        for (int i = 0; i < NAudio.Midi.MidiOut.NumberOfDevices; i++)
+                        for (int i = 0; i < MidiOut.NumberOfDevices; i++)
                         {
-                            if (NAudio.Midi.MidiOut.DeviceInfo(i).ProductName.Equals(e.port, StringComparison.OrdinalIgnoreCase))
+                            if (MidiOut.DeviceInfo(i).ProductName.Equals(e.port, StringComparison.OrdinalIgnoreCase))
                             {
                                 index = i; break;
                             }
@@ -315,7 +315,7 @@ namespace DrasaRio
                         else if ((e.status & 0xF0) == 0xB0)
                         {
                             // Control Change
-                            midiEvent = new ControlChangeEvent(e.tick, (e.status & 0x0F) + 1, (NAudio.Midi.MidiController)(byte)e.data1, e.data2);
+                            midiEvent = new ControlChangeEvent(e.tick, (e.status & 0x0F) + 1, (MidiController)e.data1, e.data2);
                         }
                         else if ((e.status & 0xF0) == 0xC0)
                         {
