@@ -15,10 +15,10 @@ namespace DrasaRio
         public MainWindow()
         {
             InitializeComponent();
-                        // On startup the box lists the output devices as comment lines, which the
-                        // parser skips. The product names shown are the port names that score
-                        // lines must use.
-                        StringBuilder sb = new StringBuilder();
+            // On startup the box lists the output devices as comment lines, which the
+            // parser skips. The product names shown are the port names that score
+            // lines must use.
+            StringBuilder sb = new StringBuilder();
             int deviceCount = MidiOut.NumberOfDevices;
             for (int i = 0; i < deviceCount; i++)
             {
